@@ -456,8 +456,6 @@ namespace Crm.Helper
                 // Create AutoResponse Attribute
                 CrmService.CrmBoolean AutoReplyFlag = new CrmService.CrmBoolean();
                 AutoReplyFlag.Value = IsAutoReply;
-                // This flag object is built but never attached to the email, so the value does not
-                // reach the server.
                 AutoReplyFlag.name = "new_autocasereply";
 
                 // Create email.
@@ -468,6 +466,7 @@ namespace Crm.Helper
 
                 //Set the body
                 email.description = Body;
+                email.new_autocasereply = AutoReplyFlag;
 
                 // Set the From
                 email.from = new activityparty[] { from };

@@ -15,6 +15,7 @@ namespace Crm.CrmService
     public class CrmService : SoapHttpClientProtocol
     {
         private static readonly Dictionary<Guid, BusinessEntity> Records = new Dictionary<Guid, BusinessEntity>();
+        private static int _trackingTokens;
 
         public CrmAuthenticationToken CrmAuthenticationTokenValue;
 
@@ -95,6 +96,16 @@ namespace Crm.CrmService
                                 .Select(f => new Property { Name = f.Name, Value = f.GetValue(record) }).ToArray()
                         }
                     };
+                }
+                if (request is GetTrackingTokenEmailRequest)
+                {
+                    return new GetTrackingTokenEmailResponse { TrackingToken = "CRM:" + (++_trackingTokens).ToString("D7") };
+                }
+                SendEmailRequest send = request as SendEmailRequest;
+                if (send != null)
+                {
+                    ((email)Find("email", send.EmailId)).trackingtoken = send.TrackingToken;
+                    return new SendEmailResponse();
                 }
                 throw Fault("The request " + request.GetType().Name + " is not supported by this server.");
             }

@@ -24,11 +24,11 @@ namespace Crm.CrmService
     public class email : BusinessEntity
     {
         public Key activityid;
-        public string subject, description;
+        public string subject, description, trackingtoken;
         public activityparty[] from, to;
         public Lookup regardingobjectid;
         public CrmDateTime actualend;
-        public CrmBoolean directioncode;
+        public CrmBoolean directioncode, new_autocasereply;
         public Owner ownerid;
     }
     public class task : BusinessEntity { public Key activityid; public string subject; public Lookup regardingobjectid; public CrmDateTime scheduledend; }

@@ -1,6 +1,7 @@
 // Stand-in for the web-reference proxy of a Microsoft Dynamics CRM 4.0 server's MetadataService
 // (namespace Crm.MetaDataService), which cannot be had here: only the types and members that
-// CRMHelper names.
+// CRMHelper names. Its schema is the stand-in server's own, the table below.
+using System.Linq;
 using System.Web.Services;
 using System.Web.Services.Protocols;
 
@@ -11,6 +12,21 @@ namespace Crm.MetaDataService
     {
         public CrmAuthenticationToken CrmAuthenticationTokenValue;
 
+        /// <summary>
+        /// The entities of the stand-in server, each with the text attributes that CRMHelper fits:
+        /// entity, then attribute, type and maximum length, as on CRM 4.0.
+        /// </summary>
+        private static readonly string[][] Schema =
+        {
+            new[] { "contact" },
+            new[] { "organization" },
+            new[] { "queueitem" },
+            new[] { "task", "subject String 200" },
+            new[] { "email", "subject String 200", "description Memo 1048576" },
+            new[] { "activityparty", "addressused String 200" },
+            new[] { "activitymimeattachment", "filename String 255" },
+        };
+
         public MetadataService(string url)
         {
             Url = url;
@@ -18,7 +34,28 @@ namespace Crm.MetaDataService
 
         public MetadataServiceResponse Execute(MetadataServiceRequest request)
         {
-            throw CrmService.CrmService.Fault("The request " + request.GetType().Name + " is not supported by this server.");
+            if (!(request is RetrieveAllEntitiesRequest))
+            {
+                throw CrmService.CrmService.Fault("The request " + request.GetType().Name + " is not supported by this server.");
+            }
+            return new RetrieveAllEntitiesResponse
+            {
+                CrmMetadata = Schema.Select(entity => new EntityMetadata
+                {
+                    LogicalName = entity[0],
+                    Attributes = entity.Skip(1).Select(Attribute).ToArray()
+                }).ToArray()
+            };
+        }
+
+        private static AttributeMetadata Attribute(string row)
+        {
+            string[] cells = row.Split(' ');
+            CrmNumber maxLength = new CrmNumber { Value = int.Parse(cells[2]) };
+            AttributeMetadata attribute = cells[1] == "Memo" ? new MemoAttributeMetadata { MaxLength = maxLength } : (AttributeMetadata)new StringAttributeMetadata { MaxLength = maxLength };
+            attribute.LogicalName = cells[0];
+            attribute.AttributeType = new CrmAttributeType { Value = cells[1] == "Memo" ? AttributeType.Memo : AttributeType.String };
+            return attribute;
         }
     }
 
