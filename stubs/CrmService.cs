@@ -97,6 +97,27 @@ namespace Crm.CrmService
                         }
                     };
                 }
+                if (request is WhoAmIRequest)
+                {
+                    string name = CrmAuthenticationTokenValue.OrganizationName;
+                    organization organization = Records.Values.OfType<organization>().FirstOrDefault(o => string.Equals(o.name, name, StringComparison.OrdinalIgnoreCase));
+                    if (organization == null)
+                    {
+                        throw Fault("The organization " + name + " does not exist.");
+                    }
+                    return new WhoAmIResponse { OrganizationId = organization.organizationid.Value };
+                }
+                RouteRequest route = request as RouteRequest;
+                if (route != null)
+                {
+                    queueitem item = Records.Values.OfType<queueitem>().FirstOrDefault(q => q.objectid.Value == route.Target.EntityId && q.queueid.Value == route.SourceQueueId);
+                    if (item == null)
+                    {
+                        throw Fault("No queue item for " + route.Target.EntityId + " in queue " + route.SourceQueueId + ".");
+                    }
+                    item.queueid.Value = route.EndpointId;
+                    return new RouteResponse();
+                }
                 if (request is GetTrackingTokenEmailRequest)
                 {
                     return new GetTrackingTokenEmailResponse { TrackingToken = "CRM:" + (++_trackingTokens).ToString("D7") };

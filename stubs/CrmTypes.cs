@@ -39,7 +39,7 @@ namespace Crm.CrmService
         public string filename, body, mimetype;
         public CrmNumber attachmentnumber;
     }
-    public class organization : BusinessEntity { public Key organizationid; }
+    public class organization : BusinessEntity { public Key organizationid; public string name; }
     public class queueitem : BusinessEntity { public Key queueitemid; public Lookup objectid, queueid; }
     public class DynamicEntity : BusinessEntity { public string Name; public Property[] Properties; }
     public class Property { public string Name; public object Value; }
