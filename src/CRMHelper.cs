@@ -143,8 +143,6 @@ namespace Crm.Helper
                 // retry path sets it back to null.
                 if (_crmService == null)
                 {
-                    // This resets the shared retry counter for building the proxy.
-                    _errorRetryCount = 0;
                     while (true)
                     {
 
@@ -1431,7 +1429,7 @@ namespace Crm.Helper
 
         public void RouteTaskToQueue(Guid TaskId, Guid TargetQueueId)
         {
-            string methodName = this.GetType().ToString() + " RouteEmailToQueue: ";
+            string methodName = this.GetType().ToString() + " RouteTaskToQueue: ";
             Logger.Write(methodName + "Enter", "Trace", 3);
             try
             {

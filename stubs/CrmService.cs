@@ -15,7 +15,8 @@ namespace Crm.CrmService
     public class CrmService : SoapHttpClientProtocol
     {
         private static readonly Dictionary<Guid, BusinessEntity> Records = new Dictionary<Guid, BusinessEntity>();
-        private static int _trackingTokens;
+        private static int _trackingTokens, _faultsToAnswer;
+        private static string _faultText;
 
         public CrmAuthenticationToken CrmAuthenticationTokenValue;
 
@@ -24,10 +25,24 @@ namespace Crm.CrmService
             Url = url;
         }
 
+        /// <summary>
+        /// Makes the server answer its next count calls with a SOAP fault of that text, as a server
+        /// whose SQL database fails. Only a test's own call sets it.
+        /// </summary>
+        public static void FailNextCalls(int count, string faultText)
+        {
+            lock (Records)
+            {
+                _faultsToAnswer = count;
+                _faultText = faultText;
+            }
+        }
+
         public Guid Create(BusinessEntity entity)
         {
             lock (Records)
             {
+                Answer();
                 BusinessEntity stored = (BusinessEntity)Copy(entity);
                 Guid id = Guid.NewGuid();
                 KeyField(stored.GetType()).SetValue(stored, new Key { Value = id });
@@ -40,6 +55,7 @@ namespace Crm.CrmService
         {
             lock (Records)
             {
+                Answer();
                 return Project(Find(entityName, id), columnSet);
             }
         }
@@ -48,6 +64,7 @@ namespace Crm.CrmService
         {
             lock (Records)
             {
+                Answer();
                 return new BusinessEntityCollection
                 {
                     BusinessEntities = Records.Values.Where(e => e.GetType().Name == query.EntityName && Matches(e, query))
@@ -60,6 +77,7 @@ namespace Crm.CrmService
         {
             lock (Records)
             {
+                Answer();
                 Key key = (Key)KeyField(entity.GetType()).GetValue(entity);
                 BusinessEntity stored = Find(entity.GetType().Name, key == null ? Guid.Empty : key.Value);
                 foreach (FieldInfo field in entity.GetType().GetFields().Where(f => f.GetValue(entity) != null))
@@ -73,6 +91,7 @@ namespace Crm.CrmService
         {
             lock (Records)
             {
+                Answer();
                 Find(entityName, id);
                 Records.Remove(id);
             }
@@ -82,6 +101,7 @@ namespace Crm.CrmService
         {
             lock (Records)
             {
+                Answer();
                 RetrieveRequest retrieve = request as RetrieveRequest;
                 TargetRetrieveDynamic target = retrieve == null ? null : retrieve.Target as TargetRetrieveDynamic;
                 if (target != null && retrieve.ReturnDynamicEntities)
@@ -129,6 +149,15 @@ namespace Crm.CrmService
                     return new SendEmailResponse();
                 }
                 throw Fault("The request " + request.GetType().Name + " is not supported by this server.");
+            }
+        }
+
+        private static void Answer()
+        {
+            if (_faultsToAnswer > 0)
+            {
+                _faultsToAnswer--;
+                throw Fault(_faultText);
             }
         }
 
