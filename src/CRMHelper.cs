@@ -119,8 +119,9 @@ namespace Crm.Helper
             catch (Exception exp)
             {
                 Logger.Write(methodName + "Error: " + exp.ToString(), "Error", 5, 999, System.Diagnostics.TraceEventType.Error);
-                // The exception is rethrown after it is logged, so the caller decides whether to
-                // continue without metadata.
+                // The partly filled dictionary is dropped so that the next access loads the
+                // metadata again. The exception is rethrown after it is logged.
+                _metaData = null;
                 throw;
             }
             finally
@@ -832,7 +833,7 @@ namespace Crm.Helper
                 CrmDateTime scheduledTaskEnd = new CrmDateTime();
                 // The due date is built from local server time. A DueInDays of 2 means now plus 48
                 // hours, 0 means now, and a negative value gives a date in the past.
-                scheduledTaskEnd.Value = DateTime.Now.AddDays(DueInDays).ToString();
+                scheduledTaskEnd.Value = DateTime.Now.AddDays(DueInDays).ToString("s");
                 newTask.scheduledend = scheduledTaskEnd;
                 newTask.scheduledend.Value = scheduledTaskEnd.Value;
 

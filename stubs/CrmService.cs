@@ -152,12 +152,15 @@ namespace Crm.CrmService
             }
         }
 
-        private static void Answer()
+        internal static void Answer()
         {
-            if (_faultsToAnswer > 0)
+            lock (Records)
             {
-                _faultsToAnswer--;
-                throw Fault(_faultText);
+                if (_faultsToAnswer > 0)
+                {
+                    _faultsToAnswer--;
+                    throw Fault(_faultText);
+                }
             }
         }
 

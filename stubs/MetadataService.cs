@@ -34,6 +34,7 @@ namespace Crm.MetaDataService
 
         public MetadataServiceResponse Execute(MetadataServiceRequest request)
         {
+            CrmService.CrmService.Answer();
             if (!(request is RetrieveAllEntitiesRequest))
             {
                 throw CrmService.CrmService.Fault("The request " + request.GetType().Name + " is not supported by this server.");

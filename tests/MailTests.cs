@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
+using System.Web.Services.Protocols;
 using Crm.CrmService;
 using Crm.MetaDataService;
 using Xunit;
@@ -24,6 +26,15 @@ namespace Crm.Helper.Tests
             Assert.Equal(200, subject.MaxLength.Value);
             Assert.Null(crm.GetAttribute("email", "nosuchattribute"));
             Assert.Throws<KeyNotFoundException>(() => crm.GetAttribute("nosuchentity", "subject"));
+        }
+
+        [Fact]
+        public void AFailedMetadataLoadIsTriedAgainOnTheNextLookup()
+        {
+            CrmService.CrmService.FailNextCalls(1, "The operation has timed out");
+
+            Assert.Throws<SoapException>(() => crm.GetAttribute("email", "subject"));
+            Assert.Equal("subject", crm.GetAttribute("email", "subject").LogicalName);
         }
 
         [Fact]
@@ -100,15 +111,25 @@ namespace Crm.Helper.Tests
         public void CreateTaskCreatesATaskRegardingARecord()
         {
             Guid regarding = Guid.NewGuid();
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
 
-            Guid id = crm.CreateTask("Call back", regarding.ToString(), "incident", "Broken printer", 2);
+            Guid id;
+            try
+            {
+                id = crm.CreateTask("Call back", regarding.ToString(), "incident", "Broken printer", 2);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
 
             task created = (task)crm.GetSingleData("task", id.ToString());
             Assert.Equal("Call back", created.subject);
             Assert.Equal(regarding, created.regardingobjectid.Value);
             Assert.Equal("incident", created.regardingobjectid.type);
             Assert.Equal("Broken printer", created.regardingobjectid.name);
-            Assert.InRange(DateTime.Parse(created.scheduledend.Value), DateTime.Now.AddDays(2).AddMinutes(-1), DateTime.Now.AddDays(2));
+            Assert.InRange(DateTime.ParseExact(created.scheduledend.Value, "s", CultureInfo.InvariantCulture), DateTime.Now.AddDays(2).AddMinutes(-1), DateTime.Now.AddDays(2));
         }
 
         [Fact]
