@@ -305,7 +305,7 @@ namespace Crm.Helper
             try
             {
                 // Retrieve the single entity's attributes.
-                Dictionary<string, AttributeMetadata> entityAttributes = (Dictionary<string, AttributeMetadata>)MetaData[EntityName];
+                Dictionary<string, AttributeMetadata> entityAttributes = MetaData[EntityName];
 
                 // The keys are not looked up directly so that the match can ignore case. For
                 // example, "Subject" finds the attribute "subject".
@@ -324,7 +324,7 @@ namespace Crm.Helper
             {
                 if (SOAPExp.Detail != null)
                 {
-                    Logger.Write(methodName + "Error: " + SOAPExp.Detail.InnerText.ToString(), "Error", 5, 999, System.Diagnostics.TraceEventType.Error);
+                    Logger.Write(methodName + "Error: " + SOAPExp.Detail.InnerText, "Error", 5, 999, System.Diagnostics.TraceEventType.Error);
                 }
                 else
                 {
@@ -398,7 +398,7 @@ namespace Crm.Helper
             {
                 if (SOAPExp.Detail != null)
                 {
-                    Logger.Write(methodName + "Error: " + SOAPExp.Detail.InnerText.ToString(), "Error", 5, 999, System.Diagnostics.TraceEventType.Error);
+                    Logger.Write(methodName + "Error: " + SOAPExp.Detail.InnerText, "Error", 5, 999, System.Diagnostics.TraceEventType.Error);
                 }
                 else
                 {
@@ -586,7 +586,7 @@ namespace Crm.Helper
             {
                 if (SOAPExp.Detail != null)
                 {
-                    Logger.Write(methodName + "Error: " + SOAPExp.Detail.InnerText.ToString(), "Error", 5, 999, System.Diagnostics.TraceEventType.Error);
+                    Logger.Write(methodName + "Error: " + SOAPExp.Detail.InnerText, "Error", 5, 999, System.Diagnostics.TraceEventType.Error);
                 }
                 else
                 {
@@ -654,7 +654,7 @@ namespace Crm.Helper
             {
                 if (SOAPExp.Detail != null)
                 {
-                    Logger.Write(methodName + "Error: " + SOAPExp.Detail.InnerText.ToString(), "Error", 5, 999, System.Diagnostics.TraceEventType.Error);
+                    Logger.Write(methodName + "Error: " + SOAPExp.Detail.InnerText, "Error", 5, 999, System.Diagnostics.TraceEventType.Error);
                 }
                 else
                 {
@@ -906,7 +906,7 @@ namespace Crm.Helper
                 if (SOAPExp.Detail != null)
                 {
                     // Attachment failures are logged at warning level but still rethrown.
-                    Logger.Write(methodName + "Warning: Add Attachment error: " + SOAPExp.Detail.InnerXml.ToString(), "Warning", 4, 999, System.Diagnostics.TraceEventType.Warning);
+                    Logger.Write(methodName + "Warning: Add Attachment error: " + SOAPExp.Detail.InnerXml, "Warning", 4, 999, System.Diagnostics.TraceEventType.Warning);
                 }
                 else
                 {
@@ -1224,7 +1224,7 @@ namespace Crm.Helper
                 // Otherwise the whole exception text is searched.
                 if (cEx.Detail != null)
                 {
-                    soapExceptionDetail = cEx.Detail.InnerText.ToString();
+                    soapExceptionDetail = cEx.Detail.InnerText;
                 }
                 else
                 {
@@ -1363,7 +1363,7 @@ namespace Crm.Helper
             {
                 if (SOAPExp.Detail != null)
                 {
-                    Logger.Write(methodName + "Error: " + SOAPExp.Detail.InnerText.ToString(), "Error", 5, 999, System.Diagnostics.TraceEventType.Error);
+                    Logger.Write(methodName + "Error: " + SOAPExp.Detail.InnerText, "Error", 5, 999, System.Diagnostics.TraceEventType.Error);
                 }
                 else
                 {
@@ -1409,7 +1409,7 @@ namespace Crm.Helper
             {
                 if (SOAPExp.Detail != null)
                 {
-                    Logger.Write(methodName + "Error: " + SOAPExp.Detail.InnerText.ToString(), "Error", 5, 999, System.Diagnostics.TraceEventType.Error);
+                    Logger.Write(methodName + "Error: " + SOAPExp.Detail.InnerText, "Error", 5, 999, System.Diagnostics.TraceEventType.Error);
                 }
                 else
                 {
@@ -1466,7 +1466,7 @@ namespace Crm.Helper
                 RouteRequest routedTaskRequest = new RouteRequest();
                 routedTaskRequest.Target = targetQueuedTask;
                 routedTaskRequest.RouteType = RouteType.Route;
-                routedTaskRequest.SourceQueueId = ((Lookup)queueItem.queueid).Value;
+                routedTaskRequest.SourceQueueId = queueItem.queueid.Value;
                 routedTaskRequest.EndpointId = TargetQueueId;
 
                 CallCRMMethod(routedTaskRequest, TypeOfCRMRequest.Execute);
@@ -1476,7 +1476,7 @@ namespace Crm.Helper
             {
                 if (SOAPExp.Detail != null)
                 {
-                    Logger.Write(methodName + "Error: " + SOAPExp.Detail.InnerText.ToString(), "Error", 5, 999, System.Diagnostics.TraceEventType.Error);
+                    Logger.Write(methodName + "Error: " + SOAPExp.Detail.InnerText, "Error", 5, 999, System.Diagnostics.TraceEventType.Error);
                 }
                 else
                 {
@@ -1530,7 +1530,7 @@ namespace Crm.Helper
                 RouteRequest routedEmailRequest = new RouteRequest();
                 routedEmailRequest.Target = targetQueuedEmail;
                 routedEmailRequest.RouteType = RouteType.Route;
-                routedEmailRequest.SourceQueueId = ((Lookup)queueItem.queueid).Value;
+                routedEmailRequest.SourceQueueId = queueItem.queueid.Value;
                 routedEmailRequest.EndpointId = TargetQueueId;
 
                 CallCRMMethod(routedEmailRequest, TypeOfCRMRequest.Execute);
@@ -1540,7 +1540,7 @@ namespace Crm.Helper
             {
                 if (SOAPExp.Detail != null)
                 {
-                    Logger.Write(methodName + "Error: " + SOAPExp.Detail.InnerText.ToString(), "Error", 5, 999, System.Diagnostics.TraceEventType.Error);
+                    Logger.Write(methodName + "Error: " + SOAPExp.Detail.InnerText, "Error", 5, 999, System.Diagnostics.TraceEventType.Error);
                 }
                 else
                 {
@@ -1585,7 +1585,7 @@ namespace Crm.Helper
             AttributeMetadata entityAttribute = GetAttribute(EntityName, AttributeName);
             int MaxLength = 0;
             // Only memo and string attributes read a length limit from the metadata.
-            switch ((AttributeType)entityAttribute.AttributeType.Value)
+            switch (entityAttribute.AttributeType.Value)
             {
                 case AttributeType.Memo:
                     MaxLength = ((MemoAttributeMetadata)entityAttribute).MaxLength.Value;
@@ -1622,19 +1622,14 @@ namespace Crm.Helper
             // Create character buffer set at to the max size of the input
             StringBuilder stb = new StringBuilder(stringToStrip.Length);
 
-            // The character we are examining
-            char myChar;
-
             // Loop through the string character by character
-            foreach (char characters in stringToStrip)
+            foreach (char character in stringToStrip)
             {
-                myChar = Convert.ToChar(characters);
-
                 // If the character we are examining is punctuation
-                if (!char.IsPunctuation(myChar))
+                if (!char.IsPunctuation(character))
                 {
                     // It is NOT so append to the string buffer
-                    stb.Append(myChar);
+                    stb.Append(character);
                 }
             }
 
