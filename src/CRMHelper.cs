@@ -509,12 +509,11 @@ namespace Crm.Helper
             {
                 // This is required due to CRMs Mail Handler however it is it not used...
                 GetTrackingTokenEmailRequest getTrackingContentRequest = new GetTrackingTokenEmailRequest();
-                GetTrackingTokenEmailResponse getTrackingContentResp = new GetTrackingTokenEmailResponse();
 
                 // The tracking token is requested for the subject of this email and then placed on
                 // the send request. Both CRM calls go through the retrying executor.
                 getTrackingContentRequest.Subject = Subject;
-                getTrackingContentResp = (GetTrackingTokenEmailResponse)CallCRMExecuteMethod(getTrackingContentRequest);
+                GetTrackingTokenEmailResponse getTrackingContentResp = (GetTrackingTokenEmailResponse)CallCRMExecuteMethod(getTrackingContentRequest);
 
                 // Create the email to be sent.
                 SendEmailRequest sendEmail = new SendEmailRequest();
@@ -835,7 +834,6 @@ namespace Crm.Helper
                 // hours, 0 means now, and a negative value gives a date in the past.
                 scheduledTaskEnd.Value = DateTime.Now.AddDays(DueInDays).ToString("s");
                 newTask.scheduledend = scheduledTaskEnd;
-                newTask.scheduledend.Value = scheduledTaskEnd.Value;
 
                 // Create task.
                 return CallCRMMethod(newTask, TypeOfCRMRequest.Create);
@@ -879,7 +877,7 @@ namespace Crm.Helper
                 // Add attachment to activity
                 attachment.activityid = new CrmService.Lookup();
                 attachment.activityid.Value = new Guid(emailId);
-                attachment.activityid.type = CrmService.EntityName.email.ToString(); ;
+                attachment.activityid.type = CrmService.EntityName.email.ToString();
 
                 // Change subject to not have HTML in it
                 attachment.filename = FormatEntityAttributeValue(CrmService.EntityName.activitymimeattachment.ToString(), "filename", attachmentName);
@@ -891,10 +889,9 @@ namespace Crm.Helper
                 attachment.attachmentnumber.Value = attachmentNumber;
 
                 // Attachment content - Convert from byte[] to string...
-                string tempAttachmentContent = Convert.ToBase64String(attachmentContent);
                 // The body is stored as Base64 text, so a 3-byte file becomes 4 characters. A null
                 // content array throws ArgumentNullException here.
-                attachment.body = tempAttachmentContent;
+                attachment.body = Convert.ToBase64String(attachmentContent);
 
                 // Content Type
                 attachment.mimetype = attachmentContentType;
@@ -1285,9 +1282,7 @@ namespace Crm.Helper
             Logger.Write(methodName + "Enter", "Trace", 3);
             try
             {
-                string exceptionDetail = string.Empty;
-
-                exceptionDetail = wEx.ToString();
+                string exceptionDetail = wEx.ToString();
 
 
                 // An HTTP 401 is treated as transient here alongside connection and timeout
