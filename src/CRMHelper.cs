@@ -1432,16 +1432,16 @@ namespace Crm.Helper
                 // Get current queue of queue item.
 
                 // Create query
-                QueryByAttribute _queueQuery = new QueryByAttribute();
-                _queueQuery.ColumnSet = new AllColumns();
-                _queueQuery.EntityName = EntityName.queueitem.ToString();
-                _queueQuery.Attributes = new string[] { "objectid" };
+                QueryByAttribute queueQuery = new QueryByAttribute();
+                queueQuery.ColumnSet = new AllColumns();
+                queueQuery.EntityName = EntityName.queueitem.ToString();
+                queueQuery.Attributes = new string[] { "objectid" };
                 // The Guid is sent in its default hyphenated string form to match the objectid
                 // attribute.
-                _queueQuery.Values = new string[] { TaskId.ToString() };
+                queueQuery.Values = new string[] { TaskId.ToString() };
 
                 // Retrieve items.
-                BusinessEntityCollection retrieved = this.CRMService.RetrieveMultiple(_queueQuery);
+                BusinessEntityCollection retrieved = this.CRMService.RetrieveMultiple(queueQuery);
 
                 // Return the retrieved items.
                 if (retrieved.BusinessEntities.Length == 0)
@@ -1499,14 +1499,14 @@ namespace Crm.Helper
                 // Get current queue of queue item.
 
                 // Create query
-                QueryByAttribute _queueQuery = new QueryByAttribute();
-                _queueQuery.ColumnSet = new AllColumns();
-                _queueQuery.EntityName = EntityName.queueitem.ToString();
-                _queueQuery.Attributes = new string[] { "objectid" };
-                _queueQuery.Values = new string[] { EmailId.ToString() };
+                QueryByAttribute queueQuery = new QueryByAttribute();
+                queueQuery.ColumnSet = new AllColumns();
+                queueQuery.EntityName = EntityName.queueitem.ToString();
+                queueQuery.Attributes = new string[] { "objectid" };
+                queueQuery.Values = new string[] { EmailId.ToString() };
 
                 // Retrieve items.
-                BusinessEntityCollection retrieved = this.CRMService.RetrieveMultiple(_queueQuery);
+                BusinessEntityCollection retrieved = this.CRMService.RetrieveMultiple(queueQuery);
 
                 // Return the retrieved items.
                 if (retrieved.BusinessEntities.Length == 0)
