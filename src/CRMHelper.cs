@@ -1239,8 +1239,8 @@ namespace Crm.Helper
                     soapExceptionDetail.Contains("the operation has timed out") ||
                     soapExceptionDetail.Contains("unable to connect to the remote server") )
                 {
-                    // Worked numbers: six retries at 10 seconds each block the calling thread for
-                    // up to 60 seconds before the error surfaces.
+                    // Six retries at 10 seconds each block the calling thread for up to 60 seconds
+                    // before the error surfaces.
                     if (_errorRetryCount < 7)
                     {
                         // Clearing the cached service makes the next CRMService access build a new
@@ -1292,8 +1292,8 @@ namespace Crm.Helper
                     exceptionDetail.ToLower().Contains("the underlying connection was closed") ||
                     exceptionDetail.ToLower().Contains("the request failed with http status 401: unauthorized."))
                 {
-                    // Worked numbers: six retries at 90 seconds each can hold the caller for up to
-                    // 540 seconds, which is nine minutes.
+                    // Six retries at 90 seconds each can hold the caller for up to 540 seconds,
+                    // which is nine minutes.
                     if (_errorRetryCount < 7)
                     {
                         // The proxy is dropped for the same reason as in the SOAP path, so the
@@ -1590,8 +1590,8 @@ namespace Crm.Helper
                     break;
             }
 
-            // Worked numbers: with a MaxLength of 100, a 150-character value comes back as its
-            // first 98 characters. A value of exactly 100 characters is returned unchanged.
+            // With a MaxLength of 100, a 150-character value comes back as its first 98
+            // characters. A value of exactly 100 characters is returned unchanged.
             if (value.Length > MaxLength)
             {
                 // If string is longer than max lenght substring is to length.
